@@ -133,6 +133,14 @@ namespace TRXConfigurator
             }
         }
 
+        public static int viClose(int vi)
+        {
+            lock (Sync)
+            {
+                return Sessions.Remove(vi) ? StatusCodes.OK : StatusCodes.VI_ERROR_INV_OBJECT;
+            }
+        }
+
         public static int viFindNext(int findList, StringBuilder instrDesc)
         {
             return With(findList, list =>
@@ -266,24 +274,30 @@ namespace TRXConfigurator
 
         /// <summary>
         /// The alias buffer gets the instrument's first alias or, when it holds
-        /// AGetAliasNumber#N, the Nth; it is left empty when there is none.
+        /// AGetAliasNumber#N, the Nth; it is left empty when there is none. As with a native
+        /// buffer, no more than its capacity is written, and nothing when the call fails.
         /// </summary>
         public static int viParseRsrcEx(int sesn, string rsrcName, ref short intfType, ref short intfNum, StringBuilder rsrcClass, StringBuilder expandedUnaliasedName, StringBuilder aliasIfExists)
         {
             lock (Sync)
             {
                 string request = aliasIfExists.ToString();
-                aliasIfExists.Clear();
                 Instrument instrument = Find(rsrcName);
+                if (!Sessions.ContainsKey(sesn))
+                {
+                    return StatusCodes.VI_ERROR_INV_OBJECT;
+                }
                 if (instrument == null)
                 {
                     return StatusCodes.VI_ERROR_RSRC_NFOUND;
                 }
+                aliasIfExists.Clear();
                 expandedUnaliasedName.Clear().Append(instrument.ResourceName);
                 int number = request.StartsWith(AliasNumberPrefix) ? int.Parse(request.Substring(AliasNumberPrefix.Length)) : 1;
                 if (number <= instrument.Aliases.Length)
                 {
-                    aliasIfExists.Append(instrument.Aliases[number - 1]);
+                    string alias = instrument.Aliases[number - 1];
+                    aliasIfExists.Append(alias, 0, Math.Min(alias.Length, aliasIfExists.Capacity));
                 }
                 return StatusCodes.OK;
             }

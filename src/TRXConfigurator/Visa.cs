@@ -856,15 +856,15 @@ namespace TRXConfigurator
             string aliasName = string.Empty;
             int index = 0;
             // Each call seeds the alias buffer with this prefix and a rising index, and the
-            // aliases are read one at a time until an empty result ends the loop.
+            // aliases are read one at a time until an empty result or a failed call ends the loop.
             string prefix = "AGetAliasNumber#";
 
             do
             {
                 index++;
-                alias = new System.Text.StringBuilder(prefix + index.ToString());
-                AgVisa32.viParseRsrcEx(mRsrcMgrId, ResourceString, ref major, ref minor, expanded, aliasIfExists, alias);
-                aliasName = alias.ToString();
+                alias = new System.Text.StringBuilder(prefix + index.ToString(), 100);
+                int status = AgVisa32.viParseRsrcEx(mRsrcMgrId, ResourceString, ref major, ref minor, expanded, aliasIfExists, alias);
+                aliasName = status < AgVisa32.StatusCodes.OK ? string.Empty : alias.ToString();
 
                 if (aliasName != string.Empty)
                 {

@@ -21,7 +21,7 @@ namespace TRXConfigurator.Tests
         /// The instruments of the VISA tests, read once by the VISA stand-in, so their state lasts.
         /// </summary>
         internal static readonly string Instruments = Write("instruments.txt",
-            "PXI7::2::1::INSTR | 0x0501 | M9430A | 4 | A1, A2 | | 0x3FFF2022 |\n" +
+            "PXI7::2::1::INSTR | 0x0501 | M9430A | 4 | A1, A2_LONGER_THAN_THE_SEED | | 0x3FFF2022 |\n" +
             "PXI8::x::y::INSTR | 0x0502 | M9430A | -1 | | | | 11:0x400=0x26\n" +
             "USB0::0x2A8D::0x1301::777::2::INSTR | 0x1301 | U1000A | -1 | | | |\n" +
             "TCPIP0::localhost::inst0::INSTR | 0x5C18 | SA2000 | -1 | | Maker,SA2000,SN42,1.0 | |\n" +

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace TRXConfigurator.Tests
@@ -59,8 +60,12 @@ namespace TRXConfigurator.Tests
             ResourceManager manager = TestFiles.Manager();
             PxiSession session = manager.OpenPxi("PXI7::2::1::INSTR");
             Assert.Equal("A1", session.GetAlias());
-            Assert.Equal(new[] { "A1", "A2" }, session.GetAllAliases());
+            Assert.Equal(new[] { "A1", "A2_LONGER_THAN_THE_SEED" }, session.GetAllAliases());
             Assert.Null(manager.OpenPxi("PXI8::x::y::INSTR").GetAllAliases());
+            // Without the resource manager session viParseRsrcEx fails, which ends the search.
+            Task<string[]> unmanaged = Task.Run(() => new PxiSession(session.SessionID, "PXI7::2::1::INSTR").GetAllAliases());
+            Assert.True(unmanaged.Wait(5000));
+            Assert.Null(unmanaged.Result);
         }
 
         [Fact]

@@ -28,9 +28,8 @@ namespace TRXConfigurator
             // Default is decided by name, so two configurations with the same name would both
             // report default.
             get { return (xSAConfiguration.Instance.DefaultConfigName == ((IxSAProcessConfiguration)_module).ConfigurationName); }
-            // Setting false has the same effect as true: either value makes this configuration the
-            // default, because the value is never read.
-            set { xSAConfiguration.MaintenanceInstance.DefaultConfiguration = ((IxSAProcessConfiguration)_module).ConfigurationName; }
+            // Setting true makes this configuration the default; false leaves the default as it is.
+            set { if (value) { xSAConfiguration.MaintenanceInstance.DefaultConfiguration = ((IxSAProcessConfiguration)_module).ConfigurationName; } }
         }
 
 

@@ -150,6 +150,7 @@ namespace TRXConfigurator
                 AgVisa32.viFindNext(findList, instrDesc);
                 driversFound[i] = instrDesc.ToString();
             }
+            AgVisa32.viClose(findList);
             return driversFound;
         }
 
@@ -359,9 +360,10 @@ namespace TRXConfigurator
         {
             get
             {
-                // Bus number is parsed from the first field of the resource string by skipping
-                // three characters. For "PXI12::0-0.0::INSTR", the delimiters give "PXI12", "",
-                // "0", "0", "0", "", "INSTR", so the bus is 12.
+                // In the bus-device.function form the delimiters split "PXI0::2-3.0::INSTR" into
+                // "PXI0", "", "2", "3", "0", "", "INSTR", so the bus is field 2. In the
+                // bus::device::function form it is parsed from the first field by skipping three
+                // characters: 12 in "PXI12::3::0::INSTR".
                 if (mBusNumber == -1)
                 {
                     char[] delimiterChars = { ':', '-', '.' };
@@ -369,7 +371,7 @@ namespace TRXConfigurator
                     int issm = strings[0].Length;
                     // A first field shorter than three characters makes Substring throw; one that
                     // does not parse leaves -1.
-                    if (!short.TryParse(strings[0].Substring(3, issm - 3), out mBusNumber))
+                    if (!short.TryParse(mInterfaceString.Contains("-") ? strings[2] : strings[0].Substring(3, issm - 3), out mBusNumber))
                     {
                         mBusNumber = -1;
                     }
@@ -385,14 +387,15 @@ namespace TRXConfigurator
         {
             get
             {
-                // Device number is field 2 of the same split, "0" in the example; FunctionNumber
-                // uses field 4. Too few fields throw IndexOutOfRangeException.
+                // Device number is field 3 of the same split in the bus-device.function form and
+                // field 2 in the other; FunctionNumber uses field 4. Too few fields throw
+                // IndexOutOfRangeException.
                 if (mDeviceNumber == -1)
                 {
                     char[] delimiterChars = { ':', '-', '.' };
                     string[] strings = mInterfaceString.Split(delimiterChars);
                     int issm = strings.Length;
-                    if (!short.TryParse(strings[2], out mDeviceNumber))
+                    if (!short.TryParse(strings[mInterfaceString.Contains("-") ? 3 : 2], out mDeviceNumber))
                     {
                         mDeviceNumber = -1;
                     }

@@ -368,10 +368,10 @@ namespace TRXConfigurator
                 {
                     char[] delimiterChars = { ':', '-', '.' };
                     string[] strings = mInterfaceString.Split(delimiterChars);
-                    int issm = strings[0].Length;
+                    int firstFieldLength = strings[0].Length;
                     // A first field shorter than three characters makes Substring throw; one that
                     // does not parse leaves -1.
-                    if (!short.TryParse(mInterfaceString.Contains("-") ? strings[2] : strings[0].Substring(3, issm - 3), out mBusNumber))
+                    if (!short.TryParse(mInterfaceString.Contains("-") ? strings[2] : strings[0].Substring(3, firstFieldLength - 3), out mBusNumber))
                     {
                         mBusNumber = -1;
                     }
@@ -823,7 +823,7 @@ namespace TRXConfigurator
         /// <summary>
         ///   Returns the VISA session ID of the NI-VISA(tm) driver's resource manager.
         /// </summary>
-        public int RrscMgrId { get { return mRsrcMgrId; } }
+        public int RsrcMgrId { get { return mRsrcMgrId; } }
         #endregion
 
         #region methods
@@ -1028,21 +1028,21 @@ namespace TRXConfigurator
             // *IDN? replies are comma separated as maker, model, serial, firmware; model and
             // serial stay empty when the reply has fewer fields.
             string[] configStrings = result.Split(delimiterChars);
-            int issm = configStrings.Length;
+            int fieldCount = configStrings.Length;
 
-            if (issm > 1)
+            if (fieldCount > 1)
                 model = configStrings[1];
-            if (issm > 2)
+            if (fieldCount > 2)
                 serialNumber = configStrings[2];
 
             delimiterChars = new char[1] { ':' };
 
             configStrings = mInterfaceString.Split(delimiterChars);
-            issm = configStrings.Length;
+            fieldCount = configStrings.Length;
 
             // More than three fields are needed, so a string with just "TCPIP0::host" leaves the
             // address empty.
-            if (issm > 3)
+            if (fieldCount > 3)
                 ipAddress = configStrings[2];
 
             // The identity is read once here; the overrides below return these fields and never

@@ -394,7 +394,6 @@ namespace TRXConfigurator
                 {
                     char[] delimiterChars = { ':', '-', '.' };
                     string[] strings = mInterfaceString.Split(delimiterChars);
-                    int issm = strings.Length;
                     if (!short.TryParse(strings[mInterfaceString.Contains("-") ? 3 : 2], out mDeviceNumber))
                     {
                         mDeviceNumber = -1;
@@ -415,7 +414,6 @@ namespace TRXConfigurator
                 {
                     char[] delimiterChars = { ':', '-', '.' };
                     string[] strings = mInterfaceString.Split(delimiterChars);
-                    int issm = strings.Length;
                     if (!short.TryParse(strings[4], out mFunctionNumber))
                     {
                         mFunctionNumber = -1;

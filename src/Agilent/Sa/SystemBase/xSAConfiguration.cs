@@ -168,7 +168,6 @@ namespace Agilent.Sa.SystemBase
             // is supplied.
             if (postInstError != 0)
             {
-                string errMsg = string.Format("[{0}] {1}: {2}", postInstError, codeSegment, msg);
                 try
                 {
                     EventLog.WriteEntry(_eventSource, fullMsg.ToString(), EventLogEntryType.Error);

@@ -279,14 +279,10 @@ namespace TRXConfigurator
         /// </summary>
         public static int viParseRsrcEx(int sesn, string rsrcName, ref short intfType, ref short intfNum, StringBuilder rsrcClass, StringBuilder expandedUnaliasedName, StringBuilder aliasIfExists)
         {
-            lock (Sync)
+            return With(sesn, session =>
             {
                 string request = aliasIfExists.ToString();
                 Instrument instrument = Find(rsrcName);
-                if (!Sessions.ContainsKey(sesn))
-                {
-                    return StatusCodes.VI_ERROR_INV_OBJECT;
-                }
                 if (instrument == null)
                 {
                     return StatusCodes.VI_ERROR_RSRC_NFOUND;
@@ -300,7 +296,7 @@ namespace TRXConfigurator
                     aliasIfExists.Append(alias, 0, Math.Min(alias.Length, aliasIfExists.Capacity));
                 }
                 return StatusCodes.OK;
-            }
+            });
         }
 
         /// <summary>
